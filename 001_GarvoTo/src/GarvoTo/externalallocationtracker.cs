@@ -319,7 +319,7 @@ namespace GarvoTo
         /// <summary>
         /// Writes event 1 each time a query is queued.
         /// </summary>
-        [EventSource(Name = "Sentinel-External-Allocation-Tracker")]
+        [EventSource(Name = LoggerName)]
         class Logger : EventSource
         {
             public void ReportPendingTask()
@@ -328,8 +328,27 @@ namespace GarvoTo
             }
         }
 
+        const string LoggerName = "Sentinel-External-Allocation-Tracker";
+
         List<Tuple<DateTime, Action<Dictionary<int, VirtualAllocations<ThreadToProcess.Entry>>>>> _deferredActions;
         CancellationTokenSource _cancelled = new CancellationTokenSource();
+
+        public ExternalAllocationTracker()
+        {
+            _session = new TraceEventSession(nameof(ExternalAllocationTracker));
+            _session.EnableKernelProvider(KernelTraceEventParser.Keywords.Thread | KernelTraceEventParser.Keywords.Process | KernelTraceEventParser.Keywords.VirtualAlloc);
+            _session.EnableProvider(LoggerName);
+            _logger = new Logger();
+
+            _threadMapper = new ThreadToProcess(KernelParser);
+            _allocationTrackers = new Dictionary<int, VirtualAllocations<ThreadToProcess.Entry>>();
+            _deferredActions = new List<Tuple<DateTime, Action<Dictionary<int, VirtualAllocations<ThreadToProcess.Entry>>>>>();
+
+            KernelParser.ProcessStop += OnProcessStop;
+            _session.Source.AllEvents += CompletePendingTasks;
+
+            _task = Task.Run(() => _session.Source.Process()).ContinueWith(OnSessionCompleted);
+        }
 
         static string AppIdSubkey(Guid g)
         {
