@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using VelroLor;
 
 namespace CustomNotifications

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 
 namespace CustomNotifications
 {
@@ -20,7 +20,7 @@ namespace CustomNotifications
         }
         public static readonly DependencyProperty BaseScanPathTextProperty =
             DependencyProperty.Register("BaseScanPathText", typeof(string), typeof(FancyBalloon_OnDemandScanReport),
-                new FrameworkPropertyMetadata("", (s, e) => ((s as FancyBalloon_OnDemandScanReport).basePath.Text = (string)e.NewValue)));
+                new FrameworkPropertyMetadata("", (s, e) => (s as FancyBalloon_OnDemandScanReport).basePath.Text = (string)e.NewValue));
 
         public string TotalFilesScannedText
         {
@@ -29,7 +29,7 @@ namespace CustomNotifications
         }
         public static readonly DependencyProperty TotalFilesScannedTextProperty =
             DependencyProperty.Register("TotalFilesScannedText", typeof(string), typeof(FancyBalloon_OnDemandScanReport),
-                new FrameworkPropertyMetadata("", (s, e) => ((s as FancyBalloon_OnDemandScanReport).totalFiles.Text = (string)e.NewValue)));
+                new FrameworkPropertyMetadata("", (s, e) => (s as FancyBalloon_OnDemandScanReport).totalFiles.Text = (string)e.NewValue));
 
         public string MaliciousFilesText
         {
@@ -38,7 +38,7 @@ namespace CustomNotifications
         }
         public static readonly DependencyProperty MaliciousFilesTextProperty =
             DependencyProperty.Register("MaliciousFilesText", typeof(string), typeof(FancyBalloon_OnDemandScanReport),
-                new FrameworkPropertyMetadata("", (s, e) => ((s as FancyBalloon_OnDemandScanReport).malicious.Text = (string)e.NewValue)));
+                new FrameworkPropertyMetadata("", (s, e) => (s as FancyBalloon_OnDemandScanReport).malicious.Text = (string)e.NewValue));
 
         public string ScanStartTimeText
         {
@@ -47,7 +47,7 @@ namespace CustomNotifications
         }
         public static readonly DependencyProperty ScanStartTimeTextProperty =
             DependencyProperty.Register("ScanStartTimeText", typeof(string), typeof(FancyBalloon_OnDemandScanReport),
-                new FrameworkPropertyMetadata("", (s, e) => ((s as FancyBalloon_OnDemandScanReport).startTime.Text = (string)e.NewValue)));
+                new FrameworkPropertyMetadata("", (s, e) => (s as FancyBalloon_OnDemandScanReport).startTime.Text = (string)e.NewValue));
 
         public string ScanEndTimeText
         {
@@ -56,14 +56,14 @@ namespace CustomNotifications
         }
         public static readonly DependencyProperty ScanEndTimeTextProperty =
             DependencyProperty.Register("ScanEndTimeText", typeof(string), typeof(FancyBalloon_OnDemandScanReport),
-                new FrameworkPropertyMetadata("", (s, e) => ((s as FancyBalloon_OnDemandScanReport).endTime.Text = (string)e.NewValue)));
+                new FrameworkPropertyMetadata("", (s, e) => (s as FancyBalloon_OnDemandScanReport).endTime.Text = (string)e.NewValue));
 
         /// <summary>
         /// This property has no CLR wrapper; it is set only through SetValue in the constructor.
         /// </summary>
         public static readonly DependencyProperty ScanStatusTextProperty =
             DependencyProperty.Register("ScanStatusText", typeof(string), typeof(FancyBalloon_OnDemandScanReport),
-            new FrameworkPropertyMetadata("", (s, e) => ((s as FancyBalloon_OnDemandScanReport).scanStatus.Text = (string)e.NewValue)));
+            new FrameworkPropertyMetadata("", (s, e) => (s as FancyBalloon_OnDemandScanReport).scanStatus.Text = (string)e.NewValue));
 
         /// <summary>
         /// All display values arrive already formatted as strings; empty log or CSV paths hide the

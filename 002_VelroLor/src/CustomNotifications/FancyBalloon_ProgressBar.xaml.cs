@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Controls;
 using System.Windows;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.ComponentModel;
 using System.Reflection;
 using System.IO;

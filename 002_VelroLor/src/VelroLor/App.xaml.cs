@@ -11,7 +11,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Utilities;
 
 namespace VelroLor

@@ -1,3 +1,6 @@
+using System;
+using System.Runtime.InteropServices;
+
 namespace VelroLor
 {
     /// <summary>
@@ -22,5 +25,19 @@ namespace VelroLor
         Connected = 0x1,
         Disconnected = 0x2,
         ConfiguredReadOnly = 0x3,
+    }
+
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
+    public struct DeviceControlUINotification
+    {
+        public UInt32 MessageId;
+
+        public DeviceControlEventType eventType;
+
+        public DeviceControlInterfaceType interfaceType;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+        public string deviceName;
     }
 }

@@ -6,7 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using CustomNotifications;
 using System.Windows.Threading;
 using CustomPopupGrid;
@@ -514,8 +514,8 @@ namespace VelroLor
 
                 switch (notification.interfaceType)
                 {
-                    case DeviceControlInterfaceType.bluetooth:
-                    case DeviceControlInterfaceType.bluetooth_smart:
+                    case DeviceControlInterfaceType.Bluetooth:
+                    case DeviceControlInterfaceType.BluetoothLE:
                         interfaceTypeString = Application.Current.Resources["DEVICE_CONTROL_BLUETOOTH_NAME"].ToString();
                         break;
                     case DeviceControlInterfaceType.USB:

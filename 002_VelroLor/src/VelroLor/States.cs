@@ -1,4 +1,4 @@
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using VelroLor.Properties;
 using System;
 using System.Collections.Generic;
@@ -146,7 +146,7 @@ namespace VelroLor
         {
             // The flag argument must have a zero low byte. Any core-state bits in it are rejected
             // before combining.
-            if (flag.GetPureState() != TrayState.Nothing)
+            if (flag.GetPureState() != TrayState.Unknown)
             {
                 throw new ArgumentOutOfRangeException("Given flag contains a value");
             }
@@ -166,7 +166,7 @@ namespace VelroLor
         {
             // This is the same check as AddFlag: only bits above the low byte may be passed as a
             // flag.
-            if (flag.GetPureState() != TrayState.Nothing)
+            if (flag.GetPureState() != TrayState.Unknown)
             {
                 throw new ArgumentOutOfRangeException("Given flag contains a value");
             }

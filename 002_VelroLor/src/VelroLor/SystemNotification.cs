@@ -88,4 +88,54 @@ namespace VelroLor
 
         public UInt64 TimeStamp;
     }
+
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
+    public struct TrayStateChangeUINotification
+    {
+        public UInt32 MessageId;
+
+        public TrayState Code;
+
+        public UInt32 showIcon;
+    }
+
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
+    public struct ReloadUINotification
+    {
+        public UInt32 MessageId;
+    }
+
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
+    public struct ResetHistoryNotification
+    {
+        public UInt32 MessageId;
+    }
+
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
+    public struct ScanRequestedUINotification
+    {
+        public UInt32 MessageId;
+
+        public UInt32 requestStatus;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
+        public string basePath;
+
+        public UInt32 reputationEnabled;
+    }
+
+    [Serializable]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
+    public struct ScanProgressUpdateUINotification
+    {
+        public UInt32 MessageId;
+
+        public UInt64 alreadyScanned;
+
+        public UInt64 totalFiles;
+    }
 }

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace CustomNotifications
+{
+    public partial class InstallationNotification : UserControl
+    {
+        public InstallationNotification()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Windows.Controls.Primitives;
+using VelroLor;
+
+namespace CustomPopupGrid
+{
+    /// <summary>
+    /// The popup that holds the settings control.
+    /// </summary>
+    public class EditablePopup : Popup
+    {
+        public EditablePopup()
+        {
+            Child = new SettingsPopup();
+        }
+    }
+}
