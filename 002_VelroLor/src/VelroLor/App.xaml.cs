@@ -228,8 +228,8 @@ namespace VelroLor
             communicatorPipeServer.OnDisconnect += delegate
             {
                 //Disconnect event of communicator might be raised if the communicator stops for some reason
-                States.RemoveFlag(currentState, TrayState.OnlineFlag);
-                States.AddFlag(currentState, TrayState.OfflineFlag);
+                currentState = States.RemoveFlag(currentState, TrayState.OnlineFlag);
+                currentState = States.AddFlag(currentState, TrayState.OfflineFlag);
             };
 
             //Handle notifications from pipe

@@ -470,6 +470,7 @@ namespace VelroLor
             try
             {
                 FancyBalloon customBallon = new FancyBalloon();
+                customBallon.BalloonText = Application.Current.Resources["STATUS_INFECTED"] as String;
                 this.MyNotifyIcon.ShowCustomBalloon(customBallon, PopupAnimation.Slide, 10000);
             }
             catch

@@ -135,14 +135,15 @@ namespace VelroLor
         }
         
         /// <summary>
-        /// AddFlag add a flag to existing state
+        /// AddFlag returns an existing state with a flag added
         /// </summary>
         /// <param name="state">original state</param>
         /// <param name="flag">flag to add to the original state.
         /// the function will comlpain if the flag holds any value. 
         /// for example, calling AddFlag(2,2) will throw an exception as 2 is not a flag to be added
         /// </param>
-        public static void AddFlag(this TrayState state, TrayState flag)
+        /// <returns>the state with the flag set</returns>
+        public static TrayState AddFlag(this TrayState state, TrayState flag)
         {
             // The flag argument must have a zero low byte. Any core-state bits in it are rejected
             // before combining.
@@ -151,18 +152,19 @@ namespace VelroLor
                 throw new ArgumentOutOfRangeException("Given flag contains a value");
             }
 
-            state = state | flag;
+            return state | flag;
         }
 
         /// <summary>
-        /// RemoveFlag remove a flag from existing state
+        /// RemoveFlag returns an existing state with a flag removed
         /// </summary>
         /// <param name="state">original state</param>
         /// <param name="flag">flag to remove from the original state.
         /// the function will comlpain if the flag holds any value. 
         /// for example, calling RemoveFlag(2,2) will throw an exception as 2 is not a flag
         /// </param>
-        public static void RemoveFlag(this TrayState state, TrayState flag)
+        /// <returns>the state with the flag cleared</returns>
+        public static TrayState RemoveFlag(this TrayState state, TrayState flag)
         {
             // This is the same check as AddFlag: only bits above the low byte may be passed as a
             // flag.
@@ -171,7 +173,7 @@ namespace VelroLor
                 throw new ArgumentOutOfRangeException("Given flag contains a value");
             }
 
-            state = state & ~flag; 
+            return state & ~flag;
         }
     }
 }
