@@ -31,10 +31,13 @@ namespace TrackerExample
                         switch (f[0])
                         {
                             case "impact":
-                                queries.Add(Query(line, () => tracker.GetEstimatedImpact(int.Parse(f[1]))));
+                                int impactPid = int.Parse(f[1]);
+                                queries.Add(Query(line, () => tracker.GetEstimatedImpact(impactPid)));
                                 continue;
                             case "threads":
-                                queries.Add(Query(line, () => tracker.GetExternalThreadCount(int.Parse(f[1]), double.Parse(f[2], CultureInfo.InvariantCulture))));
+                                int threadsPid = int.Parse(f[1]);
+                                double proportion = double.Parse(f[2], CultureInfo.InvariantCulture);
+                                queries.Add(Query(line, () => tracker.GetExternalThreadCount(threadsPid, proportion)));
                                 continue;
                             case "cancel":
                                 // Gives queries just sent the moment they need to begin waiting.

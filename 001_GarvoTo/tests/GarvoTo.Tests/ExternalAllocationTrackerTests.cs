@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 using System.Threading.Tasks;
 using GarvoTo;
 using Microsoft.Diagnostics.Tracing.Session;
@@ -82,16 +81,16 @@ namespace GarvoTo.Tests
         }
 
         [Fact]
-        public void CancelEndsAWaitingQueryAndLaterQueriesWork()
+        public async Task CancelEndsAWaitingQueryAndLaterQueriesWork()
         {
             Post("thread-start 108 1081");
             _tracker.Start(206);
             Post("alloc 206 1081 0x10000 4096");
             var waiting = Task.Factory.StartNew(() => _tracker.GetEstimatedImpact(206), TaskCreationOptions.LongRunning);
-            Thread.Sleep(200);
+            await Task.Delay(200);
             _tracker.CancelQueries();
 
-            Assert.Throws<AggregateException>(() => waiting.GetAwaiter().GetResult());
+            await Assert.ThrowsAsync<AggregateException>(() => waiting);
             Assert.Equal(4096, _tracker.GetEstimatedImpact(206));
         }
 
@@ -114,12 +113,13 @@ namespace GarvoTo.Tests
         }
 
         [Fact]
-        public void DisposeEndsTheSessionAndItsEventTask()
+        public async Task DisposeEndsTheSessionAndItsEventTask()
         {
             var tracker = new ExternalAllocationTracker();
             tracker.Start(209);
 
-            Assert.True(Task.Run(() => tracker.Dispose()).Wait(TimeSpan.FromSeconds(5)));
+            var disposing = Task.Run(() => tracker.Dispose());
+            Assert.Same(disposing, await Task.WhenAny(disposing, Task.Delay(TimeSpan.FromSeconds(5))));
         }
 
         [Fact]
