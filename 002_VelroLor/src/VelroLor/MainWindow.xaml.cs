@@ -39,6 +39,8 @@ namespace VelroLor
                 currentApp.AgentStateChanged += OnAgentStateChange;
                 // The tray icon starts out matching the agent state known at construction.
                 MyNotifyIcon.Icon = States.GetIconForState(currentApp.currentState);
+                // The window starts hidden and never loads, so the tray icon is created here.
+                MyNotifyIcon.ForceCreate(false);
                 settingsPop = new EditablePopup();
                 settingsPop.VerticalOffset = 0;
                 settingsPop.HorizontalOffset = -20;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Security.Principal;
 using System.Threading;
 
 namespace Common.AsyncPipes
@@ -8,8 +9,9 @@ namespace Common.AsyncPipes
     /// <summary>
     /// Connects to a named pipe on this machine and reads it on its own thread. Each message that
     /// the other end writes raises MessageReceived with its bytes, and the end of the pipe raises
-    /// OnDisconnect. Message-mode pipes are not supported everywhere this runs, so it reads in
-    /// byte mode, a message a read; every message fits the buffer.
+    /// OnDisconnect. A message-type pipe is read in message mode, a message a read; every message
+    /// fits the buffer. Elsewhere, as on Linux where pipes are byte streams, a read takes what has
+    /// arrived, so messages written back to back can come as one.
     /// </summary>
     public class NamedPipeStreamClient
     {
@@ -39,9 +41,15 @@ namespace Common.AsyncPipes
         {
             try
             {
-                using (var pipe = new NamedPipeClientStream(".", _pipeName, _direction))
+                // On Windows a read-only client needs write-attributes access to set its read mode.
+                using (var pipe = _direction == PipeDirection.In && Environment.OSVersion.Platform == PlatformID.Win32NT
+                    ? new NamedPipeClientStream(".", _pipeName, PipeAccessRights.ReadData | PipeAccessRights.WriteAttributes,
+                        PipeOptions.None, TokenImpersonationLevel.None, HandleInheritability.None)
+                    : new NamedPipeClientStream(".", _pipeName, _direction))
                 {
                     pipe.Connect();
+                    if (pipe.TransmissionMode == PipeTransmissionMode.Message)
+                        pipe.ReadMode = PipeTransmissionMode.Message;
                     var buffer = new byte[BufferSize];
                     int read;
                     while ((read = pipe.Read(buffer, 0, buffer.Length)) > 0)
