@@ -176,6 +176,10 @@ namespace CustomNotifications
             {
 
             }
+            finally
+            {
+                sentinelCTL.Dispose();
+            }
         }
         #endregion
     }

@@ -54,9 +54,10 @@ namespace VelroLor
         {
             // Handlers run on whichever thread sets currentState. For pipe notifications that is
             // the thread raising MessageReceived, not the UI dispatcher.
-            if (AgentStateChanged_Handlers != null)
+            AgentStateChangedDelegate handlers = AgentStateChanged_Handlers;
+            if (handlers != null)
             {
-                AgentStateChanged_Handlers(oldState, newState);
+                handlers(oldState, newState);
             }
         }
 
@@ -312,7 +313,17 @@ namespace VelroLor
             };
             
             //Start UI
-            if (!mutex.WaitOne(30000, false)) //30 seconds timeout
+            bool acquired;
+            try
+            {
+                acquired = mutex.WaitOne(30000, false); //30 seconds timeout
+            }
+            catch (AbandonedMutexException)
+            {
+                // The old UI ended without releasing the mutex, and ownership passed to this one.
+                acquired = true;
+            }
+            if (!acquired)
             {
                 //Exit process old UI has neither been closed or crushed in the past 30 seconds
                 if (System.Windows.Forms.Application.MessageLoop)

@@ -67,8 +67,9 @@ namespace VelroLor
         /// </summary>
         private static void RaiseAfterInitialization()
         {
-            if (AfterInitialization_Handlers != null)
-                AfterInitialization_Handlers();
+            InitializationDoneCallback handlers = AfterInitialization_Handlers;
+            if (handlers != null)
+                handlers();
         }
 
         private static InitializationDoneCallback AfterInitialization_Handlers;

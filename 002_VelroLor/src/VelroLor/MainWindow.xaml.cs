@@ -69,14 +69,16 @@ namespace VelroLor
                 // marshalled to the dispatcher, and this call waits until it has run.
                 Dispatcher.Invoke(DispatcherPriority.Normal, a);
             }
-            else if ((oldState & TrayState.InfectedFlag) != TrayState.InfectedFlag && (newState & TrayState.InfectedFlag) == TrayState.InfectedFlag && !isShowingInfected)
+            else if ((oldState & TrayState.InfectedFlag) != TrayState.InfectedFlag && (newState & TrayState.InfectedFlag) == TrayState.InfectedFlag)
             {
                 // Passing a null notification switches the banner to infected without adding a
                 // history record or showing a balloon. The isShowingInfected check keeps details
-                // from a real detection from being overwritten.
+                // from a real detection from being overwritten; it reads the window, so it runs on
+                // the dispatcher too.
                 Action a = () =>
                 {
-                    threatFound(null, false, false);
+                    if (!isShowingInfected)
+                        threatFound(null, false, false);
                 };
                 Dispatcher.Invoke(DispatcherPriority.Normal, a);
             }
@@ -359,8 +361,8 @@ namespace VelroLor
         {
             try
             {
-                Canvas.SetLeft(this, Canvas.GetLeft(this) + e.HorizontalChange);
-                Canvas.SetTop(this, Canvas.GetTop(this) + e.VerticalChange);
+                Left += e.HorizontalChange;
+                Top += e.VerticalChange;
             }
             catch { }
         }
