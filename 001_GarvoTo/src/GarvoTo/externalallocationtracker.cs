@@ -75,9 +75,8 @@ namespace GarvoTo
         {
             if (!_disposedValue)
             {
-                _parser.ThreadStop -= OnThreadStop;
-                _parser.ThreadStart -= OnThreadStart;
-                _parser.ThreadDCStart -= OnThreadStart;
+                _parser.ThreadEndGroup -= OnThreadStop;
+                _parser.ThreadStartGroup -= OnThreadStart;
 
                 _disposedValue = true;
             }
@@ -193,12 +192,20 @@ namespace GarvoTo
             {
                 TKey processID = key.Value;
 
-                // A repeated base address overwrites the earlier chunk, but the earlier size stays
-                // in the key total.
-                _trackedChunks[new VirtualAddress(ev.ProcessID, ev.BaseAddr)] = new Chunk(processID, ev.Length);
+                // A repeated base address, such as a reserve and then a commit, overwrites the
+                // earlier chunk, and the earlier size leaves its key total.
+                VirtualAddress virtAddr = new VirtualAddress(ev.ProcessID, ev.BaseAddr);
+                bool repeated = _trackedChunks.TryGetValue(virtAddr, out Chunk earlier);
+                _trackedChunks[virtAddr] = new Chunk(processID, ev.Length);
 
                 lock (_keyedImpact)
                 {
+                    if (repeated)
+                    {
+                        _keyedImpact[earlier.Key] -= earlier.Size;
+                        if (_keyedImpact[earlier.Key] == 0)
+                            _keyedImpact.Remove(earlier.Key);
+                    }
                     _keyedImpact.TryGetValue(processID, out long impact);
                     _keyedImpact[processID] = impact + ev.Length;
                 }
@@ -548,9 +555,13 @@ namespace GarvoTo
             if (!_isDisposed)
             {
                 // Copies the keys first, because Stop removes entries while they are being
-                // enumerated.
-                foreach (int id in _allocationTrackers.Keys.ToList())
-                    Stop(id);
+                // enumerated, and holds the lock, because a process's end calls Stop on the
+                // event thread.
+                lock (_allocationTrackers)
+                {
+                    foreach (int id in _allocationTrackers.Keys.ToList())
+                        Stop(id);
+                }
 
                 _logger.Dispose();
 

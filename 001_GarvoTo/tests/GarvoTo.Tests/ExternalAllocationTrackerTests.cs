@@ -44,6 +44,8 @@ namespace GarvoTo.Tests
             Assert.Equal(12288, _tracker.GetEstimatedImpact(202));
 
             Post("free 202 1021 0x10000 4096");
+            // A reserve and then a commit at one base address make one chunk, freed once.
+            Post("alloc 202 1021 0x30000 4096", "alloc 202 1021 0x30000 4096", "free 202 1021 0x30000 4096");
             Assert.Equal(8192, _tracker.GetEstimatedImpact(202));
             Assert.Equal(0, _tracker.GetEstimatedImpact(999));
         }
