@@ -67,18 +67,20 @@ namespace Microsoft.Diagnostics.Tracing.Parsers
             VirtualAlloc = 4,
         }
 
-        public event Action<ThreadTraceData> ThreadStart;
-        public event Action<ThreadTraceData> ThreadDCStart;
-        public event Action<ThreadTraceData> ThreadStop;
+        event Action<ThreadTraceData> ThreadStart;
+        event Action<ThreadTraceData> ThreadStop;
         public event Action<VirtualAllocTraceData> VirtualMemAlloc;
         public event Action<VirtualAllocTraceData> VirtualMemFree;
         public event Action<ProcessTraceData> ProcessStop;
 
-        /// <summary>Threads that start, and those already running when a session starts.</summary>
+        /// <summary>
+        /// Threads that start, and on Windows those already running when a session starts; the
+        /// text lines here have no such event.
+        /// </summary>
         public event Action<ThreadTraceData> ThreadStartGroup
         {
-            add { ThreadStart += value; ThreadDCStart += value; }
-            remove { ThreadStart -= value; ThreadDCStart -= value; }
+            add { ThreadStart += value; }
+            remove { ThreadStart -= value; }
         }
 
         public event Action<ThreadTraceData> ThreadEndGroup

@@ -190,13 +190,13 @@ namespace GarvoTo
             TKey? key = _getTrackingKey(ev);
             if (key != null)
             {
-                TKey processID = key.Value;
+                TKey trackingKey = key.Value;
 
                 // A repeated base address, such as a reserve and then a commit, overwrites the
                 // earlier chunk, and the earlier size leaves its key total.
                 VirtualAddress virtAddr = new VirtualAddress(ev.ProcessID, ev.BaseAddr);
                 bool repeated = _trackedChunks.TryGetValue(virtAddr, out Chunk earlier);
-                _trackedChunks[virtAddr] = new Chunk(processID, ev.Length);
+                _trackedChunks[virtAddr] = new Chunk(trackingKey, ev.Length);
 
                 lock (_keyedImpact)
                 {
@@ -206,8 +206,8 @@ namespace GarvoTo
                         if (_keyedImpact[earlier.Key] == 0)
                             _keyedImpact.Remove(earlier.Key);
                     }
-                    _keyedImpact.TryGetValue(processID, out long impact);
-                    _keyedImpact[processID] = impact + ev.Length;
+                    _keyedImpact.TryGetValue(trackingKey, out long impact);
+                    _keyedImpact[trackingKey] = impact + ev.Length;
                 }
 
                 var newCadence = TrackOperation(Operation.Allocate, ev.Length);
@@ -385,7 +385,7 @@ namespace GarvoTo
             using (var classIdSubkey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(ClassIdSubkey(type.GUID)))
             {
                 // The AppID value links the class registration to the surrogate settings above.
-                classIdSubkey.SetValue("AppID", $"{type.GUID.ToString("B")}", Microsoft.Win32.RegistryValueKind.String);
+                classIdSubkey.SetValue("AppID", type.GUID.ToString("B"), Microsoft.Win32.RegistryValueKind.String);
             }
         }
 
@@ -416,7 +416,7 @@ namespace GarvoTo
 
         }
 
-        Microsoft.Diagnostics.Tracing.Parsers.KernelTraceEventParser KernelParser => _session.Source.Kernel;
+        KernelTraceEventParser KernelParser => _session.Source.Kernel;
 
         public bool Start(int pid)
         {
@@ -497,7 +497,7 @@ namespace GarvoTo
             {
                 // An unwatched pid yields 0, which cannot be told apart from a timeout or from no
                 // foreign allocation.
-                return ((trackers.TryGetValue(pid, out var tracker)) ? tracker.Impact.Values.Sum() : 0);
+                return trackers.TryGetValue(pid, out var tracker) ? tracker.Impact.Values.Sum() : 0;
             }, DateTime.Now, TimeSpan.FromSeconds(30));
         }
 
@@ -574,7 +574,7 @@ namespace GarvoTo
             }
         }
 
-        private void OnProcessStop(Microsoft.Diagnostics.Tracing.Parsers.Kernel.ProcessTraceData data)
+        private void OnProcessStop(ProcessTraceData data)
         {
             // A process that exits stops being tracked, and its totals are dropped.
             Stop(data.ProcessID);
