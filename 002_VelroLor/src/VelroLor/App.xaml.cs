@@ -61,8 +61,8 @@ namespace VelroLor
             }
         }
 
-        //This object acts as a communication server between this process and the agent
-        private static NamedPipeStreamClient communicatorPipeServer;
+        //This object is this process's end of the pipe from the agent
+        private static NamedPipeStreamClient communicatorPipeClient;
         /// <summary>
         /// The Global\ prefix puts the event in the kernel namespace shared by all sessions, so an
         /// event created by the service in another session can be opened here.
@@ -150,7 +150,7 @@ namespace VelroLor
             // culture name, for example "de-DE".
             if (Language.ToLower() == DEFAULT_LANGUAGE)
             {
-                Language = System.Threading.Thread.CurrentThread.CurrentUICulture.Name;
+                Language = Thread.CurrentThread.CurrentUICulture.Name;
             }
         }
 
@@ -224,9 +224,9 @@ namespace VelroLor
             }
 
             //Create pipe from agent to UI
-            communicatorPipeServer = new NamedPipeStreamClient("com_ui_notifications", PipeDirection.In);
+            communicatorPipeClient = new NamedPipeStreamClient("com_ui_notifications", PipeDirection.In);
 
-            communicatorPipeServer.OnDisconnect += delegate
+            communicatorPipeClient.OnDisconnect += delegate
             {
                 //Disconnect event of communicator might be raised if the communicator stops for some reason
                 currentState = States.RemoveFlag(currentState, TrayState.OnlineFlag);
@@ -234,13 +234,13 @@ namespace VelroLor
             };
 
             //Handle notifications from pipe
-            communicatorPipeServer.MessageReceived += pipeServer_MessageReceived;
+            communicatorPipeClient.MessageReceived += pipeClient_MessageReceived;
 
             //Start communication thread
             Core.AfterInitialization += delegate { 
                 // Reading starts only after Core.AfterInitialization, because every message
                 // handler dereferences Core.CurrentWindow.
-                communicatorPipeServer.Start(); 
+                communicatorPipeClient.Start(); 
             };
 
             // The event can only be opened after the agent has created it. Until then this retries
@@ -354,7 +354,7 @@ namespace VelroLor
         }
         #endregion
 
-        #region Pipe Server notification receiver
+        #region Pipe Client notification receiver
         /// <summary>
         /// Handles notifications from the communicator.
         /// Consists of Nullables (Easier to read) and sanity checks.
@@ -362,7 +362,7 @@ namespace VelroLor
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="args"></param>
-        void pipeServer_MessageReceived(object sender, MessageEventArgs args)
+        void pipeClient_MessageReceived(object sender, MessageEventArgs args)
         {
             try
             {
@@ -391,7 +391,6 @@ namespace VelroLor
                         Core.CurrentWindow.Dispatcher.Invoke(DispatcherPriority.Normal, new Action<DeviceControlUINotification?, bool>(Core.CurrentWindow.deviceControlUIFound), uiDCnotification, true);
                         break;
                     case (uint)NotificationIDs.Id.NOTIFICATION_RESET_HISTORY_ID:    // When we starting to save Threat History
-                        var uiResetNotification = ByteOperations.fromBytes<ResetHistoryNotification>(args.Message);
                         Core.CurrentWindow.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(Core.CurrentWindow.resetHistory));
                         break;
                     case (uint)NotificationIDs.Id.NOTIFICATION_THREAT_FROM_HISTORY: //On history (regular) incidents
@@ -504,9 +503,9 @@ namespace VelroLor
                     new Thread(() => 
                     {
                         // Prevents deadlock when calling app shut down before window loads
-                        System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                        Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                             {
-                                System.Windows.Application.Current.Shutdown();
+                                Application.Current.Shutdown();
                             }));
                     }).Start();
                 }

@@ -324,7 +324,7 @@ namespace VelroLor
         {
             try
             {
-                TaskbarIcon icon = Core.CurrentWindow.MyNotifyIcon as TaskbarIcon;
+                TaskbarIcon icon = Core.CurrentWindow.MyNotifyIcon;
                 if (icon == null)
                 {
                     return;
@@ -333,7 +333,7 @@ namespace VelroLor
                 icon.Visibility = showIcon ? Visibility.Visible : Visibility.Hidden;
                 if (newIcon != null)
                 {
-                    icon.Icon = (System.Drawing.Icon)newIcon;
+                    icon.Icon = newIcon;
                     // The tooltip changes only when a new icon is given and the text is non-empty;
                     // otherwise the old tooltip stays.
                     if (tooltip != null && tooltip != "")
@@ -514,8 +514,6 @@ namespace VelroLor
                         // An unknown event type returns here, and no balloon is shown.
                         return;
                 }
-
-                interfaceTypeString = "";
 
                 switch (notification.interfaceType)
                 {
@@ -704,7 +702,7 @@ namespace VelroLor
         {
             try
             {
-                if (Core.CurrentWindow.Visibility != System.Windows.Visibility.Hidden)
+                if (Core.CurrentWindow.Visibility != Visibility.Hidden)
                 {
                     Core.CurrentWindow.Visibility = Visibility.Hidden;
                 }

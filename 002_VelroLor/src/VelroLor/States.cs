@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Reflection;
 using System.Windows;
 using System.Windows.Forms;
 
@@ -23,8 +22,6 @@ namespace VelroLor
 
         private static Icon readIcon(string name)
         {
-            Assembly asm = Assembly.GetExecutingAssembly();
-            
             // The resource icon is rescaled to the system small icon size so it fits the tray
             // slot.
             return new Icon((Icon)Resources.ResourceManager.GetObject(name), SystemInformation.SmallIconSize);

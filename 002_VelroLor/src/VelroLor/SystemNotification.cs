@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using VelroLor.Utilities;
 
 namespace VelroLor
 {
@@ -21,7 +22,7 @@ namespace VelroLor
         /// <summary>
         /// MessageId must carry this value for a receiver to treat the buffer as this struct.
         /// </summary>
-        public const UInt32 MESSAGE_ID = (UInt32)1;
+        public const UInt32 MESSAGE_ID = (UInt32)NotificationIDs.Id.NOTIFICATION_THREAT_ID;
 
         public UInt32 MessageId;
 
@@ -41,7 +42,7 @@ namespace VelroLor
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
     public struct ScanReportUINotification
     {
-        public const UInt32 MESSAGE_ID = (UInt32)7;
+        public const UInt32 MESSAGE_ID = (UInt32)NotificationIDs.Id.NOTIFICATION_SCAN_REPORT_ID;
 
         public UInt32 MessageId;
 
@@ -70,7 +71,7 @@ namespace VelroLor
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
     public struct ThreatHistoryUINotification
     {
-        public const UInt32 MESSAGE_ID = (UInt32)5;
+        public const UInt32 MESSAGE_ID = (UInt32)NotificationIDs.Id.NOTIFICATION_THREAT_FROM_HISTORY;
 
         public UInt32 MessageId;
 
