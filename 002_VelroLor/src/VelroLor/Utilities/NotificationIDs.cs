@@ -16,8 +16,8 @@ namespace VelroLor.Utilities
     public static class NotificationIDs
     {
         /// <summary>
-        /// The MessageId of each notification; these agree with the MESSAGE_ID constants of the
-        /// notification structs.
+        /// The MessageId of each notification; the MESSAGE_ID constants of the notification structs
+        /// take their values from here.
         /// </summary>
         public enum Id : uint
         {
